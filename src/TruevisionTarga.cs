@@ -552,7 +552,6 @@ namespace System.Drawing
                                 break;
                             }
                         }
-                        ConvertToRGB();
                         break;
 
                     case 24: // 24 Bit
@@ -676,6 +675,11 @@ namespace System.Drawing
             if (header[1] == 1)
             {
                 ConvertPalette();
+            }
+
+            if (bitsPerPixel == 15)
+            {
+                ConvertToRGB();
             }
 
             ReverseColors();
@@ -1074,6 +1078,38 @@ namespace System.Drawing
         }
 
         //------------------------------------------------------------------------------
+        public void ConvertToRGBA(byte alpha)
+        {
+            int i, j;
+            int bytesPerPixel = BytesPerPixel;
+            int pixelCount = PixelCount;
+            byte[] tmpPixelData = null;
+
+            switch (bitsPerPixel)
+            {
+                case 32:
+                    return;
+                case 24:
+                case 8:
+                    break;
+                default:
+                    throw new InvalidOperationException("Konvertierung nach RGBA nicht möglich. Nicht unterstützte Farbtiefe.");
+            }
+
+            tmpPixelData = new byte[pixelCount * 4];
+            for (i = 0; i < pixelCount; i++)
+            {
+                for (j = 0; j < 3; j++)
+                {
+                    tmpPixelData[i * 4 + j] = data[i * bytesPerPixel + ((bytesPerPixel == 1) ? 0 : j)];
+                }
+                tmpPixelData[i * 4 + 3] = alpha;
+            }
+            this.data = tmpPixelData;
+            bitsPerPixel = 32;
+        }
+
+        //------------------------------------------------------------------------------
         public void FlipUpDown()
         {
             int bytesPerRow;
@@ -1180,9 +1216,28 @@ namespace System.Drawing
         //------------------------------------------------------------------------------
         private static unsafe void RGB16ToRGB24(ushort RGB16, byte* R, byte* G, byte* B)
         {
-            *R = (byte)((RGB16 & 0xfc00) >> 11);
-            *G = (byte)((RGB16 & 0x07e0) >> 6);
-            *B = (byte)((RGB16 & 0x003f) >> 1);
+            *R = (byte)((RGB16 & 0x7c00) >> 7 | (RGB16 & 0x7c00) >> 12);
+            *G = (byte)((RGB16 & 0x03e0) >> 2 | (RGB16 & 0x03e0) >> 7);
+            *B = (byte)((RGB16 & 0x001f) << 3 | (RGB16 & 0x001f) >> 2);
+        }
+
+        //------------------------------------------------------------------------------
+        private unsafe void ConvertToRGB()
+        {
+            int i;
+            int pixelCount = PixelCount;
+            byte[] tmpPixelData = new byte[pixelCount * 3];
+
+            fixed (byte* p = tmpPixelData)
+            {
+                for (i = 0; i < pixelCount; i++)
+                {
+                    // B, G, R wie in der Datei; ReverseColors() dreht die Reihenfolge
+                    RGB16ToRGB24((ushort)(data[i * 2] | data[i * 2 + 1] << 8), p + i * 3 + 2, p + i * 3 + 1, p + i * 3);
+                }
+            }
+            this.data = tmpPixelData;
+            bitsPerPixel = 24;
         }
 
         //------------------------------------------------------------------------------
