@@ -217,7 +217,7 @@ public class TruevisionTargaTests
         targa.ConvertToRGBA(7);
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tga");
         targa.SaveAs(path);
-        Assert.Equal(new byte[] { 3, 2, 1, 128, 6, 5, 4, 128 }, Load(path).PixelData);
+        Assert.Equal(new byte[] { 3, 2, 1, 128, 6, 5, 4, 128 }, Load(path).PixelData);        Assert.Throws<InvalidOperationException>(() => new TruevisionTarga().ConvertToRGBA());
     }
 
     [Fact]
