@@ -16,13 +16,18 @@ public class TruevisionTargaTests
         int mapCount = mapBits == 0 ? 0 : map.Length / ((mapBits + 1) / 8);
         byte[] header = { (byte)id.Length, (byte)(mapBits == 0 ? 0 : 1), (byte)type, 0, 0, (byte)mapCount, (byte)(mapCount >> 8), (byte)mapBits,
             0, 0, 0, 0, (byte)width, (byte)(width >> 8), (byte)height, (byte)(height >> 8), (byte)bits, (byte)descriptor };
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tga");
+        string path = TempTga();
         using (FileStream stream = File.Create(path))
         {
             foreach (byte[] part in new[] { header, id, map, pixels })
                 stream.Write(part, 0, part.Length);
         }
         return path;
+    }
+
+    static string TempTga()
+    {
+        return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tga");
     }
 
     static TruevisionTarga Load(string path)
@@ -71,9 +76,7 @@ public class TruevisionTargaTests
         // red, green, blue, and 0x1234: 4, 17, 20 of 31
         byte[] words = { 0x00, 0x7C, 0xE0, 0x03, 0x1F, 0x00, 0x34, 0x12 };
         byte[] expected = { 255, 0, 0, 0, 255, 0, 0, 0, 255, 33, 140, 165 };
-        byte[] rle = new byte[9];
-        rle[0] = 3;
-        Array.Copy(words, 0, rle, 1, 8);
+        byte[] rle = Concat(new byte[] { 3 }, words);
         foreach (string path in new[] { Tga(2, 15, 0, 4, 1, words), Tga(10, 15, 0, 4, 1, rle), Tga(1, 8, 0, 4, 1, new byte[] { 0, 1, 2, 3 }, null, 15, words) })
         {
             TruevisionTarga targa = Load(path);
@@ -166,7 +169,7 @@ public class TruevisionTargaTests
 
         targa.CreateEmptyImage(3, 1, 8);
         targa.PixelData[2] = 200;
-        string grey = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tga");
+        string grey = TempTga();
         targa.SaveAs(grey);
         Assert.Equal(9, File.ReadAllBytes(grey)[2]);
         Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 200, 200, 200 }, Load(grey).PixelData);
@@ -215,9 +218,10 @@ public class TruevisionTargaTests
         Assert.Equal(32, targa.BitsPerPixel);
         Assert.Equal(new byte[] { 3, 2, 1, 128, 6, 5, 4, 128 }, targa.PixelData);
         targa.ConvertToRGBA(7);
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".tga");
+        string path = TempTga();
         targa.SaveAs(path);
-        Assert.Equal(new byte[] { 3, 2, 1, 128, 6, 5, 4, 128 }, Load(path).PixelData);        Assert.Throws<InvalidOperationException>(() => new TruevisionTarga().ConvertToRGBA());
+        Assert.Equal(new byte[] { 3, 2, 1, 128, 6, 5, 4, 128 }, Load(path).PixelData);
+        Assert.Throws<InvalidOperationException>(() => new TruevisionTarga().ConvertToRGBA());
     }
 
     [Fact]
