@@ -185,6 +185,7 @@ namespace System.Drawing
                         break;
 
                     default:
+                        FlipUpDown();
                         throw new ArgumentOutOfRangeException("bitsPerPixel", "Farbtiefe nicht unterstützt.");
                 }
 
@@ -398,7 +399,7 @@ namespace System.Drawing
             int targaColorMapSizeInBytes;
             bool compressed;
 
-            stream = new FileStream(fileName, FileMode.Open);
+            stream = new MemoryStream(File.ReadAllBytes(fileName));
             br = new BinaryReader(stream);
 
             header = new byte[TargaHeaderSize];
@@ -756,6 +757,8 @@ namespace System.Drawing
                 throw new InvalidOperationException("Speichern des Bildes nicht möglich. Nicht unterstützte Farbtiefe!");
             }
 
+            stream = new FileStream(fileName, FileMode.Create);
+
             ReverseColors();
 
             header = new byte[TargaHeaderSize];
@@ -792,12 +795,10 @@ namespace System.Drawing
             else // if compress
             {
                 targaCompressedImageData = new byte[SizeInBytes + PixelCount];
-                CompressData(this.data, SizeInBytes, targaCompressedImageData, ref targaCompressedSizeInBytes, bitsPerPixel, width);
+                CompressData(this.data, SizeInBytes, ref targaCompressedImageData, ref targaCompressedSizeInBytes, bitsPerPixel, width);
                 targaData = targaCompressedImageData;
                 targaBytesWritten = targaCompressedSizeInBytes;
             }
-
-            stream = new FileStream(fileName, FileMode.Create);
 
             bw = new BinaryWriter(stream);
 
@@ -839,7 +840,7 @@ namespace System.Drawing
 
 
         //------------------------------------------------------------------------------
-        public static void CompressData(byte[] uncompressedInput, int uncompressedSizeInBytes, byte[] compressedOutput, ref int compressedSizeInBytes, int bitsPerPixel, int width)
+        public static void CompressData(byte[] uncompressedInput, int uncompressedSizeInBytes, ref byte[] compressedOutput, ref int compressedSizeInBytes, int bitsPerPixel, int width)
         {
             int r, d, dPixelSize;
             int byteCount;

@@ -47,6 +47,9 @@ public class TruevisionTargaTests
         TruevisionTarga targa = Load(Tga(10, 32, 8, 3, 1, new byte[] { 0x82, 1, 2, 3, 9 }));
         Assert.Equal(32, targa.BitsPerPixel);
         Assert.Equal(new byte[] { 3, 2, 1, 9, 3, 2, 1, 9, 3, 2, 1, 9 }, targa.PixelData);
+        string path = Tga(2, 24, 0, 1, 1, new byte[] { 1, 2, 3 });
+        using (File.OpenRead(path)) // another program reads the file too
+            Assert.Equal(new byte[] { 3, 2, 1 }, Load(path).PixelData);
     }
 
     [Fact]
@@ -185,7 +188,7 @@ public class TruevisionTargaTests
         byte[] input = Concat(a, a, b, b, c, d);
         byte[] output = new byte[input.Length + 6];
         int size = 0;
-        TruevisionTarga.CompressData(input, input.Length, output, ref size, 24, 3);
+        TruevisionTarga.CompressData(input, input.Length, ref output, ref size, 24, 3);
         Assert.Equal(Concat(new byte[] { 0x81 }, a, new byte[] { 0 }, b, new byte[] { 1 }, b, c, new byte[] { 0 }, d), output.Take(size).ToArray());
     }
 
