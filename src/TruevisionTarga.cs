@@ -419,7 +419,7 @@ namespace System.Drawing
 
             if (header[0] > 0) // Image ID vorhanden?
             {
-                imageIDBuffer = new byte[(int)256];
+                imageIDBuffer = new byte[256];
                 imageIDBuffer[0] = 0;
                 targaBytesRead = br.Read(imageIDBuffer, 0, header[0]);
                 if (targaBytesRead != header[0])
@@ -440,7 +440,7 @@ namespace System.Drawing
                 paletteEntryCount = (header[5] & 255) | (header[6] & 255) << 8;
                 targaColorMapSizeInBytes = (header[7] == 15) ? (paletteEntryCount << 1) : (paletteEntryCount * (header[7] >> 3));
                 bitsPerPaletteEntry = header[7];
-                buf = new byte[(int)targaColorMapSizeInBytes];
+                buf = new byte[targaColorMapSizeInBytes];
                 buf[0] = 0;
                 palette = buf;
                 targaBytesRead = br.Read(palette, 0, targaColorMapSizeInBytes);
@@ -1138,13 +1138,13 @@ namespace System.Drawing
         //------------------------------------------------------------------------------
         public void FlipLeftRight()
         {
-            byte bytesPerPixel;
+            int bytesPerPixel;
             int i, j, k, l;
             byte[] flipBuffer = null;
             int x, y;
 
-            bytesPerPixel = (byte)BytesPerPixel;
-            flipBuffer = new byte[(int)bytesPerPixel];
+            bytesPerPixel = BytesPerPixel;
+            flipBuffer = new byte[bytesPerPixel];
 
             int bytesPerRow = BytesPerRow;
             int halfWidth = width >> 1;
@@ -1154,9 +1154,9 @@ namespace System.Drawing
                 l = i + bytesPerRow - bytesPerPixel;
                 for (x = 0; x < halfWidth; x++)
                 {
-                    System.Buffer.BlockCopy(data, i, flipBuffer, 0, (int)bytesPerPixel);
-                    System.Buffer.BlockCopy(data, l, data, i, (int)bytesPerPixel);
-                    System.Buffer.BlockCopy(flipBuffer, 0, data, l, (int)bytesPerPixel);
+                    System.Buffer.BlockCopy(data, i, flipBuffer, 0, bytesPerPixel);
+                    System.Buffer.BlockCopy(data, l, data, i, bytesPerPixel);
+                    System.Buffer.BlockCopy(flipBuffer, 0, data, l, bytesPerPixel);
                     i += bytesPerPixel;
                     l -= bytesPerPixel;
                 }
