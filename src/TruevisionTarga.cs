@@ -394,8 +394,7 @@ namespace System.Drawing
             int x, i, byteCount;
             byte r, g, b, a;
             int targaBytesRead;
-            int targaBytesPerRow;
-            int byteCountR, byteCountG, byteCountB, byteCountA;
+            int byteCountR, byteCountA;
             int targaColorMapSizeInBytes;
             bool compressed;
 
@@ -742,7 +741,6 @@ namespace System.Drawing
             byte[] targaCompressedImageData;
             int targaCompressedSizeInBytes;
             byte[] targaData;
-            int i;
             byte[] targaPalette;
             Stream stream = null;
             BinaryWriter bw = null;
@@ -807,7 +805,6 @@ namespace System.Drawing
             if (bitsPerPixel == 8)
             {
                 targaPalette = new byte[768];
-                i = 0;
                 for (int x = 0, y = 0; x < 256; x++, y += 3)
                 {
                     targaPalette[y + 0] = (byte)x;
@@ -1139,7 +1136,7 @@ namespace System.Drawing
         public void FlipLeftRight()
         {
             int bytesPerPixel;
-            int i, j, k, l;
+            int i, l;
             byte[] flipBuffer = null;
             int x, y;
 
