@@ -388,7 +388,6 @@ namespace System.Drawing
             BinaryReader br = null;
             byte[] header = null;
             byte[] imageIDBuffer = null;
-            byte[] buf = null;
             byte[] targaCompressedImageData = null;
 
             int x, i, byteCount;
@@ -439,9 +438,8 @@ namespace System.Drawing
                 paletteEntryCount = (header[5] & 255) | (header[6] & 255) << 8;
                 targaColorMapSizeInBytes = (header[7] == 15) ? (paletteEntryCount << 1) : (paletteEntryCount * (header[7] >> 3));
                 bitsPerPaletteEntry = header[7];
-                buf = new byte[targaColorMapSizeInBytes];
-                buf[0] = 0;
-                palette = buf;
+                palette = new byte[targaColorMapSizeInBytes];
+                palette[0] = 0;
                 targaBytesRead = br.Read(palette, 0, targaColorMapSizeInBytes);
                 if (targaBytesRead != targaColorMapSizeInBytes)
                 {
@@ -467,7 +465,6 @@ namespace System.Drawing
             else // Compressed
             {
                 targaCompressedImageData = new byte[SizeInBytes + PixelCount];
-                byte[] bt = data; // call by reference
                 x = 0;
                 i = 0;
                 byteCount = 0;
@@ -477,7 +474,7 @@ namespace System.Drawing
                     case 8: // 8 Bit -> RLI
                         while (true)
                         {
-                            CheckRlePacket(targaCompressedImageData, x, bt, i, 1);
+                            CheckRlePacket(targaCompressedImageData, x, data, i, 1);
                             if ((targaCompressedImageData[x] & 128) != 0)
                             {
                                 byteCountR = (targaCompressedImageData[x] & 127) + 1;
@@ -486,7 +483,7 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    bt[i] = r;
+                                    data[i] = r;
                                     i++;
                                 }
                             }
@@ -496,7 +493,7 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
                                 }
@@ -513,7 +510,7 @@ namespace System.Drawing
                     case 15: // 15 Bit
                         while (true)
                         {
-                            CheckRlePacket(targaCompressedImageData, x, bt, i, 2);
+                            CheckRlePacket(targaCompressedImageData, x, data, i, 2);
                             if ((targaCompressedImageData[x] & 128) != 0)
                             {
                                 byteCountR = (targaCompressedImageData[x] & 127) + 1;
@@ -524,9 +521,9 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    bt[i] = a;
+                                    data[i] = a;
                                     i++;
-                                    bt[i] = r;
+                                    data[i] = r;
                                     i++;
                                 }
                             }
@@ -536,10 +533,10 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountA; byteCount++)
                                 {
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
                                 }
@@ -557,7 +554,7 @@ namespace System.Drawing
                     case 24: // 24 Bit
                         while (true)
                         {
-                            CheckRlePacket(targaCompressedImageData, x, bt, i, 3);
+                            CheckRlePacket(targaCompressedImageData, x, data, i, 3);
                             if ((targaCompressedImageData[x] & 128) != 0)
                             {
                                 byteCountR = (targaCompressedImageData[x] & 127) + 1;
@@ -570,11 +567,11 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    bt[i] = a;
+                                    data[i] = a;
                                     i++;
-                                    bt[i] = r;
+                                    data[i] = r;
                                     i++;
-                                    bt[i] = g;
+                                    data[i] = g;
                                     i++;
                                 }
                             }
@@ -584,13 +581,13 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountA; byteCount++)
                                 {
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
                                 }
@@ -608,7 +605,7 @@ namespace System.Drawing
                     case 32: // 32 Bit
                         while (true)
                         {
-                            CheckRlePacket(targaCompressedImageData, x, bt, i, 4);
+                            CheckRlePacket(targaCompressedImageData, x, data, i, 4);
                             if ((targaCompressedImageData[x] & 128) != 0)
                             {
                                 byteCountR = (targaCompressedImageData[x] & 127) + 1;
@@ -623,13 +620,13 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    bt[i] = a;
+                                    data[i] = a;
                                     i++;
-                                    bt[i] = r;
+                                    data[i] = r;
                                     i++;
-                                    bt[i] = g;
+                                    data[i] = g;
                                     i++;
-                                    bt[i] = b;
+                                    data[i] = b;
                                     i++;
                                 }
                             }
@@ -639,16 +636,16 @@ namespace System.Drawing
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountA; byteCount++)
                                 {
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
-                                    bt[i] = targaCompressedImageData[x];
+                                    data[i] = targaCompressedImageData[x];
                                     i++;
                                     x++;
                                 }
@@ -1164,7 +1161,7 @@ namespace System.Drawing
         //------------------------------------------------------------------------------
         private void ConvertPalette()
         {
-            int i, j, l, m, n;
+            int i, j, l, n;
             byte[] tmpPixelData = null;
 
             if (bitsPerPixel != 8 || (bitsPerPaletteEntry != 32 && bitsPerPaletteEntry != 24 && bitsPerPaletteEntry != 15 && bitsPerPaletteEntry != 8))
@@ -1175,28 +1172,27 @@ namespace System.Drawing
             n = 0;
 
             int pixelCount = PixelCount;
-            int bitsPerPaletteEntrySize;
+            int bytesPerPaletteEntry;
 
             if (bitsPerPaletteEntry == 15)
             {
-                bitsPerPaletteEntrySize = 2;
+                bytesPerPaletteEntry = 2;
             }
             else
             {
-                bitsPerPaletteEntrySize = bitsPerPaletteEntry >> 3;
+                bytesPerPaletteEntry = bitsPerPaletteEntry >> 3;
             }
 
-            m = bitsPerPaletteEntrySize;
-            tmpPixelData = new byte[pixelCount * m];
+            tmpPixelData = new byte[pixelCount * bytesPerPaletteEntry];
 
             for (i = 0; i < pixelCount; i++)
             {
-                l = data[i] * m;
-                if (l + m > palette.Length)
+                l = data[i] * bytesPerPaletteEntry;
+                if (l + bytesPerPaletteEntry > palette.Length)
                 {
                     throw new InvalidOperationException("Palettenindex außerhalb der Farbpalette.");
                 }
-                for (j = 0; j < m; j++)
+                for (j = 0; j < bytesPerPaletteEntry; j++)
                 {
                     tmpPixelData[n] = palette[l];
                     n += 1;
