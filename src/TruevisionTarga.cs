@@ -122,8 +122,6 @@ namespace System.Drawing
                 ColorPalette bitmapPalette = null;
                 Color color;
 
-                bitmapBitmapData = null;
-
                 if (data == null)
                 {
                     throw new ArgumentNullException("data", "Leeres Bild.");
@@ -413,7 +411,7 @@ namespace System.Drawing
                 throw new InvalidOperationException("Nicht unterstützter TGA-Typ.");
             }
 
-            compressed = (header[2] == 9 || header[2] == 10 || header[2] == 11) ? true : false;
+            compressed = header[2] == 9 || header[2] == 10 || header[2] == 11;
 
             if (header[0] > 0) // Image ID vorhanden?
             {
@@ -779,8 +777,6 @@ namespace System.Drawing
             targaCompressedImageData = null;
 
             targaCompressedSizeInBytes = 0;
-
-            targaBytesWritten = SizeInBytes;
 
             if (!compress)
             {
@@ -1200,8 +1196,6 @@ namespace System.Drawing
                 }
             }
             palette = null;
-            this.data = null;
-            this.palette = null;
             paletteEntryCount = 0;
             this.data = tmpPixelData;
             bitsPerPixel = bitsPerPaletteEntry;
