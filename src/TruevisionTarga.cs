@@ -557,19 +557,19 @@ namespace System.Drawing
                             {
                                 byteCountR = (targaCompressedImageData[x] & 127) + 1;
                                 x++;
-                                a = targaCompressedImageData[x];
-                                x++;
-                                r = targaCompressedImageData[x];
+                                b = targaCompressedImageData[x];
                                 x++;
                                 g = targaCompressedImageData[x];
                                 x++;
+                                r = targaCompressedImageData[x];
+                                x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    data[i] = a;
-                                    i++;
-                                    data[i] = r;
+                                    data[i] = b;
                                     i++;
                                     data[i] = g;
+                                    i++;
+                                    data[i] = r;
                                     i++;
                                 }
                             }
@@ -608,23 +608,23 @@ namespace System.Drawing
                             {
                                 byteCountR = (targaCompressedImageData[x] & 127) + 1;
                                 x++;
-                                a = targaCompressedImageData[x];
-                                x++;
-                                r = targaCompressedImageData[x];
+                                b = targaCompressedImageData[x];
                                 x++;
                                 g = targaCompressedImageData[x];
                                 x++;
-                                b = targaCompressedImageData[x];
+                                r = targaCompressedImageData[x];
+                                x++;
+                                a = targaCompressedImageData[x];
                                 x++;
                                 for (byteCount = 0; byteCount < byteCountR; byteCount++)
                                 {
-                                    data[i] = a;
-                                    i++;
-                                    data[i] = r;
+                                    data[i] = b;
                                     i++;
                                     data[i] = g;
                                     i++;
-                                    data[i] = b;
+                                    data[i] = r;
+                                    i++;
+                                    data[i] = a;
                                     i++;
                                 }
                             }
